@@ -102,7 +102,7 @@ int GetLastInputInfo(LASTINPUTINFO *p)
 
 int SetProcessDPIAware(void) { return 1; }
 
-/* 2 (QUNS_BUSY) when the focus window covers the whole screen, else 5 (QUNS_ACCEPTS_NOTIFICATIONS). */
+/* 2 (QUNS_BUSY) when the focus window, with its border, covers the whole screen, else 5 (QUNS_ACCEPTS_NOTIFICATIONS). */
 int SHQueryUserNotificationState(int *state)
 {
     XErrorHandler old;
@@ -113,8 +113,9 @@ int SHQueryUserNotificationState(int *state)
     *state = 5;
     if (w != None && XGetWindowAttributes(dpy, w, &a) &&
         XTranslateCoordinates(dpy, w, a.root, 0, 0, &x, &y, &child) &&
-        x <= 0 && y <= 0 && x + a.width >= DisplayWidth(dpy, DefaultScreen(dpy)) &&
-        y + a.height >= DisplayHeight(dpy, DefaultScreen(dpy)))
+        x - a.border_width <= 0 && y - a.border_width <= 0 &&
+        x + a.width + a.border_width >= DisplayWidth(dpy, DefaultScreen(dpy)) &&
+        y + a.height + a.border_width >= DisplayHeight(dpy, DefaultScreen(dpy)))
         *state = 2;
     close_call(old);
     return 0;
