@@ -1,6 +1,6 @@
 /*
  * Stand-in, off Windows only, for the user32, shell32 and kernel32 calls that src/Win.cs
- * imports. Mono reaches it through the dllmaps in stubs/TalleRex.exe.config. Each call
+ * imports. Mono reaches it through the dllmaps in stubs/App.config. Each call
  * answers from this machine: the X server (focus window, its _NET_WM_PID, idle time from
  * the MIT-SCREEN-SAVER extension) and /proc. A process "handle" is its pid.
  */
