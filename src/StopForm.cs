@@ -62,8 +62,8 @@ namespace TalleRex {
         protected override CreateParams CreateParams { get { var cp = base.CreateParams; cp.ExStyle |= 0x80; return cp; } }
 
         /// <summary>
-        /// A grace of 0 or less makes the first Tick hide the form and raise TimeUp before it is
-        /// ever shown, and then Show makes it visible again with the timer running.
+        /// A grace of 0 or less makes the first Tick hide the form and raise TimeUp at once, and the
+        /// form is then not shown.
         /// </summary>
         public void Open(Rule r, Status st, int grace, string passHash) {
             rule = r; left = grace; hash = passHash ?? ""; bool pw = hash.Length > 0; needPass = pw;
@@ -75,6 +75,7 @@ namespace TalleRex {
             // Draws the first count without spending a second, so a grace of 10 first shows 10,
             // then 9 after one timer tick.
             Tick(false);
+            if (left <= 0) return;
             Show(); Activate(); timer.Start();
         }
 
