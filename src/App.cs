@@ -368,7 +368,10 @@ namespace TalleRex
             form.Saved += delegate(Settings ns)
             {
                 s = ns;
-                Store.SaveSettings(s);
+                if (!Store.SaveSettings(s))
+                {
+                    MessageBox.Show("決まりをファイルに保存できませんでした。次に起動したときは、前の決まりに戻ります。", "ネコアプリタイマー");
+                }
                 // New rules may change limits, so earlier warnings and grace flags no longer
                 // apply.
                 prevLeft.Clear();
@@ -383,7 +386,10 @@ namespace TalleRex
         {
             if (!Ask("終了")) { return; }
             if (s.PassHash.Length > 0) { Store.Log("親が終了しました"); }
-            Store.SaveDay(day);
+            if (!Store.SaveDay(day))
+            {
+                MessageBox.Show("今日の使った時間をファイルに保存できませんでした。", "ネコアプリタイマー");
+            }
             // Written last among the saves. A process that dies any other way leaves "run", and
             // the next start reports a gap.
             Store.Beat(true); // きれいに終わる合図。次に立ったとき「とめていた時間」にしない

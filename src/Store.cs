@@ -32,7 +32,7 @@ namespace TalleRex
             catch (Exception) { return null; }
         }
 
-        private static void Write(string p, string text)
+        private static bool Write(string p, string text)
         {
             try
             {
@@ -45,14 +45,15 @@ namespace TalleRex
                 // crash hits between the two steps, only the .tmp remains and Read sees no file.
                 if (File.Exists(p)) { File.Delete(p); }
                 File.Move(tmp, p);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         public static bool HasSettings { get { return File.Exists(SettingsPath); } }
 
         public static Settings LoadSettings() { return Settings.Load(Read(SettingsPath) ?? ""); }
-        public static void SaveSettings(Settings s) { Write(SettingsPath, s.Save()); }
+        public static bool SaveSettings(Settings s) { return Write(SettingsPath, s.Save()); }
 
         public static Day LoadDay(string key)
         {
@@ -63,7 +64,7 @@ namespace TalleRex
             return d;
         }
 
-        public static void SaveDay(Day d) { Write(DayPath(d.Date), d.Save()); }
+        public static bool SaveDay(Day d) { return Write(DayPath(d.Date), d.Save()); }
 
         /// 出来事の日記。
         public static void Log(string text)
