@@ -140,14 +140,14 @@ namespace TalleRex
             if (hours.Any)
             {
                 if (!hours.Contains(min) && extraMin <= 0) return new Status { Kind = Kind.Hours };
-                if (hours.Contains(min)) left = Math.Min(left, hours.LeftMin(min) * 60 - now.Second - 0);
+                if (hours.Contains(min)) left = Math.Min(left, hours.LeftMin(min) * 60 - now.Second);
             }
             int limit = LimitMin(now);
             if (limit > 0)
             {
-                int used = (limit + extraMin) * 60 - usedSec;
-                if (used <= 0) return new Status { Kind = Kind.Daily };
-                left = Math.Min(left, used);
+                int dailyLeft = (limit + extraMin) * 60 - usedSec;
+                if (dailyLeft <= 0) return new Status { Kind = Kind.Daily };
+                left = Math.Min(left, dailyLeft);
             }
             if (BreakAfter > 0)
             {
