@@ -155,18 +155,18 @@ namespace TalleRex
         {
             int now = Environment.TickCount;
             // 経った秒数（TickCount の差。PC の時計を変えても狂わない）
-            double good = unchecked((uint)(now - lastTick)) / 1000.0;
+            double real = unchecked((uint)(now - lastTick)) / 1000.0;
             lastTick = now;
             DateTime wall = DateTime.Now;
             double sec = (wall - lastWall).TotalSeconds;
-            if (Watch.ClockJumped(good, sec))
+            if (Watch.ClockJumped(real, sec))
             {
                 Store.Log("PCの時計が変えられました（" + lastWall.ToString("M/d HH:mm") + " → " + wall.ToString("M/d HH:mm") + "）");
             }
             lastWall = wall;
             // Any single step counts at most 5 s. After sleep or a long stall, the gap is not
             // charged as use.
-            double dt = Math.Max(0, Math.Min(good, 5));
+            double dt = Math.Max(0, Math.Min(real, 5));
             // Midnight rollover: the old day is saved before the new one is loaded. Grace is
             // granted afresh each day.
             if (Day.Key(wall) != day.Date)
