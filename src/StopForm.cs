@@ -66,11 +66,11 @@ namespace TalleRex {
         /// form is then not shown.
         /// </summary>
         public void Open(Rule r, Status st, int grace, string passHash) {
-            rule = r; left = grace; hash = passHash ?? ""; bool pw = hash.Length > 0; needPass = pw;
+            rule = r; left = grace; hash = passHash ?? ""; needPass = hash.Length > 0;
             title.Text = "＝・ω・＝  " + r.Name;
             reason.Text = st.Text + (st.Kind == Kind.Rest ? "（" + r.BreakMin + "分休んでね）" : "");
-            pass.Visible = pw; pass.Text = ""; err.Text = "";
-            note.Text = pw ? "パスワードを入れて、のばす時間を押します。"
+            pass.Visible = needPass; pass.Text = ""; err.Text = "";
+            note.Text = needPass ? "パスワードを入れて、のばす時間を押します。"
                            : "パスワードを決めると、のばせるのはおうちの人だけになります（決まりの画面の「設定」）。";
             // Draws the first count without spending a second, so a grace of 10 first shows 10,
             // then 9 after one timer tick.
@@ -79,9 +79,9 @@ namespace TalleRex {
             Show(); Activate(); timer.Start();
         }
 
-        // count1: count down one second before updating; at zero hide and raise TimeUp
-        void Tick(bool count1 = true) {
-            if (count1) left -= 1;
+        // countDown: count down one second before updating; at zero hide and raise TimeUp
+        void Tick(bool countDown = true) {
+            if (countDown) left -= 1;
             if (left > 0) {
                 count.Text = "あと " + left + " 秒で閉じます。\n今のうちに保存（セーブ）してね。";
             } else {
