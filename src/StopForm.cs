@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace TalleRex {
-    // Shown at a hard stop. Countdown then close (leniency), plus parental-level extension.
+    // Shown at a hard stop. Counts down the grace time, then closes the app; a parent can extend it.
     class StopForm : Form {
         readonly Label title = new Label(), reason = new Label(), count = new Label(), err = new Label(), note = new Label();
         readonly TextBox pass = new TextBox { UseSystemPasswordChar = true };
